@@ -635,7 +635,7 @@ namespace USBSelectTester
 
     public bool sendRateTable( byte[][] rateTable )
     {
-      bool result = false;
+      bool result = true;
       if ( version == 2 )
       {
         USBInterface iface = usb_controller.Interfaces[ 0 ];
@@ -666,7 +666,7 @@ namespace USBSelectTester
 
     public bool getRateCheck()
     {
-      bool result = false;
+      bool result = true;
       byte[] buffer = new byte[64];
       byte[] outbuf = new byte[64];
       if ( version == 2 )

@@ -2,7 +2,7 @@
 // commHandler calls; on Windows the real package takes its place. The folder that the environment
 // variable WINUSBNET_DEVICES names stands for what is plugged in; unset or empty, nothing is.
 // Each device is a folder in it holding:
-//   device.txt  its device interface GUID, VID and PID in hex, e.g. "{58D0...} 04D8 0053";
+//   device.txt  its device interface GUID, VID and PID in hex, e.g. "{58D0...} 04D8 0053", first;
 //   XX.hex      the reply to command byte XX, as hex bytes;
 //   XX-YY.hex   the reply to command byte XX with second byte YY, taking precedence over XX.hex.
 // Write appends each packet as a hex line to sent.log in the device folder and picks the reply;

@@ -115,6 +115,34 @@ public class SerialJobTests : IDisposable
     Assert.Throws<InvalidDataException>( () => ch.connect() );
     Assert.False( ch.commConnected );
     Assert.Equal( 0, connects );
+    Assert.True( device.HungUp.Wait( 2000 ) );
+  }
+
+  [Fact]
+  public void NoReplyToOpenTimesOutAndClosesThePort()
+  {
+    device = new SerialController( c => null );
+    ch = Handler( device.PortName );
+    Assert.Throws<TimeoutException>( () => ch.connect() );
+    Assert.True( device.HungUp.Wait( 2000 ) );
+  }
+
+  [Fact]
+  public void DisconnectWithoutASearchClosesThePort()
+  {
+    device = new SerialController( c => "\0SC_COMM_OK\n" );
+    ch = new commHandler( device.PortName );
+    ch.connect();
+    ch.disconnect();
+    Assert.True( device.HungUp.Wait( 2000 ) );
+  }
+
+  [Fact]
+  public void TheRateTableIsNotSentOnSerial()
+  {
+    Connect( c => null );
+    Assert.False( ch.sendRateTable( new[] { new byte[] { 1 } } ) );
+    Assert.Equal( "SC_COMM_OPEN", device.Received );
   }
 
   [Fact]

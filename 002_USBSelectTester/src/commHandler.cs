@@ -77,9 +77,9 @@ namespace USBSelectTester
     // to enable derived classes to raise the event.
     protected virtual void OnConnectSuccess(EventArgs e)
     {
-      // Raise the event by using the () operator.
+      // Raise the event, if anything has subscribed, by using the ?.Invoke form.
       if (commConnected)
-        ConnectSuccess(this, e);
+        ConnectSuccess?.Invoke(this, e);
     }
 
     // Declare the delegate (if using non-generic pattern).
@@ -89,9 +89,9 @@ namespace USBSelectTester
     // to enable derived classes to raise the event.
     protected virtual void OnDisconnect(EventArgs e)
     {
-      // Raise the event by using the () operator.
+      // Raise the event, if anything has subscribed, by using the ?.Invoke form.
       if (!commConnected)
-        Disconnect(this, e);
+        Disconnect?.Invoke(this, e);
     }
     #endregion events
     #region constructors
@@ -202,13 +202,19 @@ namespace USBSelectTester
       catch (Exception)
       { throw; }
       Console.WriteLine("Initialising Device...");
-      port.Write("SC_COMM_OPEN");
-      responseString = port.ReadLine();
+      try
+      {
+        port.Write("SC_COMM_OPEN");
+        responseString = port.ReadLine();
+      }
+      catch (Exception)
+      { port.Close(); throw; }
       Console.WriteLine("Response: " + responseString);
       // The reply only has to contain SC_COMM_OK, since it may carry leading NULs or other text.
-      // ConnectSuccess is raised only after commConnected is set.
+      // ConnectSuccess is raised only after commConnected is set; a failed exchange closes the port.
       if (!responseString.Contains("SC_COMM_OK"))
       {
+        port.Close();
         throw (new InvalidDataException("Incorrect Device Response. Try Reconnecting"));
       }
       else commConnected = true;
@@ -220,9 +226,9 @@ namespace USBSelectTester
     {
       try
       {
-        // Only version 1 uses the serial port; any other version disposes the USB handle. A
-        // missing handle ends up as a message in responseString.
-        if (version == 1)
+        // Only version 2 disposes the USB handle; any other version, -1 before a search included,
+        // closes the serial port. A missing handle ends up as a message in responseString.
+        if (version != 2)
         {
           if (port != null)
           {
@@ -635,7 +641,7 @@ namespace USBSelectTester
 
     public bool sendRateTable( byte[][] rateTable )
     {
-      bool result = true;
+      bool result = false;
       if ( version == 2 )
       {
         USBInterface iface = usb_controller.Interfaces[ 0 ];
@@ -659,7 +665,7 @@ namespace USBSelectTester
         }
         catch ( AggregateException ) { throw ( new SystemException( "An unknown error occurred sending rate table" ) ); }
         catch ( USBException ) { throw ( new IOException( "Unable to read from Analogue controller " ) ); }
-        if ( buffer[ 0 ] != 13 ) result = false;
+        if ( buffer[ 0 ] == 13 ) result = true;
       }
       return result;
     }
@@ -971,8 +977,8 @@ namespace USBSelectTester
       }
 
       // Serial setup: SC_COMM_SETUP must be answered with SC_COMM_READY before any value is sent.
-      port.Write("SC_COMM_SETUP");
       port.DiscardInBuffer();
+      port.Write("SC_COMM_SETUP");
       try
       {
         responseString = port.ReadLine();

@@ -211,7 +211,8 @@ namespace USBSelectTester
       { port.Close(); throw; }
       Console.WriteLine("Response: " + responseString);
       // The reply only has to contain SC_COMM_OK, since it may carry leading NULs or other text.
-      // ConnectSuccess is raised only after commConnected is set; a failed exchange closes the port.
+      // ConnectSuccess is raised only after commConnected is set; a failed exchange closes the
+      // port.
       if (!responseString.Contains("SC_COMM_OK"))
       {
         port.Close();

@@ -20,9 +20,8 @@ namespace USBSelectTester
     public enum PARITY : byte { NONE, ODD, EVEN }
     /// <summary>
     /// Values are implicit and sequential from 0 (SC_COMM_FW_VERSION is 24), and the byte sent on
-    /// USB is the member's position. Reordering or inserting members changes the codes sendCmdData
-    /// sends and the reply codes checked elsewhere, e.g. 11 for SC_COMM_OK, 13 for SC_COMM_CFGOK
-    /// and 14 for SC_SETUP_OK.
+    /// USB is the member's position. Reordering or inserting members changes every code sent and
+    /// checked on USB.
     /// </summary>
     public enum USBCMD : byte
     {
@@ -159,9 +158,7 @@ namespace USBSelectTester
         foreach (USBInterface item in usb_controller.Interfaces)
           Console.WriteLine(item.Number.ToString());
         USBInterface iface = usb_controller.Interfaces[0];
-        // Produces the two bytes {1, 0}, the SC_COMM_OPEN code in the same form as the other
-        // two-byte commands.
-        byte[] outbuf = Encoding.ASCII.GetBytes("\u0001\0");
+        byte[] outbuf = new byte[2] { (byte)USBCMD.SC_COMM_OPEN, 0 };
         try
         {
           // Pipe reads block until data arrives, so the exchange runs on a task and the wait
@@ -183,8 +180,8 @@ namespace USBSelectTester
       {
         throw (new Exception(ex_idx.Message));
       }
-      // Only reply code 11 (SC_COMM_OK) counts as connected.
-      if (buffer[0] == 11)
+      // Only SC_COMM_OK counts as connected.
+      if (buffer[0] == (byte)USBCMD.SC_COMM_OK)
         return true;
       return false;
     }
@@ -296,7 +293,7 @@ namespace USBSelectTester
       byte[] val = { 0, 0 };
       if ( cd.GetType() == null ) { throw ( new SystemException( "No controller defined" ) ); }
       USBInterface iface = usb_controller.Interfaces[ 0 ];
-      byte[] outbuf = new byte[2] { 4, 0 };
+      byte[] outbuf = new byte[2] { (byte)USBCMD.SC_COMM_DIAG, 0 };
       byte[] buffer = new byte[64];
       try
       {
@@ -368,7 +365,7 @@ namespace USBSelectTester
       if( version == 2 )
       {
         USBInterface iface = usb_controller.Interfaces[ 0 ];
-        byte[] outbuf = new byte[2] { 6, 0 };
+        byte[] outbuf = new byte[2] { (byte)USBCMD.SC_COMM_UNLATCH, 0 };
         byte[] buffer = new byte[64];
         try
         {
@@ -378,9 +375,9 @@ namespace USBSelectTester
             iface.InPipe.Read( buffer );
           } ).Wait( 1000 ) )
             throw new TimeoutException( "Timeout resetting relays from Analogue Controller" );
-          // Success needs reply code 11. The serial path sends the command without reading any
+          // Success needs SC_COMM_OK. The serial path sends the command without reading any
           // reply.
-          if ( buffer[ 0 ] != 11 )
+          if ( buffer[ 0 ] != (byte)USBCMD.SC_COMM_OK )
             return false;
         }
         catch ( USBException e ) { throw ( new SystemException( e.Message ) ); }
@@ -400,7 +397,7 @@ namespace USBSelectTester
       if( version == 2 )
       {
         USBInterface iface = usb_controller.Interfaces[ 0 ];
-        byte[] outbuf = new byte[2] { 0, 0 };
+        byte[] outbuf = new byte[2] { (byte)USBCMD.SC_COMM_ERASE, 0 };
         byte[] buffer = new byte[64];
         try
         {
@@ -412,9 +409,8 @@ namespace USBSelectTester
             throw new TimeoutException( "Timeout erasing relays from Analogue Controller" );
         }
         catch ( USBException e ) { Console.WriteLine( e.Message ); }
-        // Success needs reply code 12 (SC_ERASED). A USB error is only logged, so it leaves result
-        // false.
-        if ( buffer[ 0 ] == 12 )
+        // Success needs SC_ERASED. A USB error is only logged, so it leaves result false.
+        if ( buffer[ 0 ] == (byte)USBCMD.SC_ERASED )
           result = true;
       }
       else
@@ -450,7 +446,7 @@ namespace USBSelectTester
       if( version == 2 )
       {
         USBInterface iface = usb_controller.Interfaces[ 0 ];
-        byte[] outbuf = new byte[2] { 3, 0 };
+        byte[] outbuf = new byte[2] { (byte)USBCMD.SC_COMM_GET, 0 };
         byte[] buffer = new byte[64];
         try
         {
@@ -494,7 +490,7 @@ namespace USBSelectTester
       if( version == 2 )
       {
         USBInterface iface = usb_controller.Interfaces[ 0 ];
-        byte[] outbuf = new byte[2] { 8, 0 };
+        byte[] outbuf = new byte[2] { (byte)USBCMD.SC_COMM_CGT, 0 };
         byte[] buffer = new byte[64];
         try
         {
@@ -540,7 +536,7 @@ namespace USBSelectTester
       if ( version == 2 )
       {
         USBInterface iface = usb_controller.Interfaces[ 0 ];
-        byte[] outbuf = new byte[2] { 17, 0 };
+        byte[] outbuf = new byte[2] { (byte)USBCMD.SC_COMM_GETMODBUS, 0 };
         byte[] buffer = new byte[64];
         try
         {
@@ -565,7 +561,7 @@ namespace USBSelectTester
       if ( version == 2 )
       {
         USBInterface iface = usb_controller.Interfaces[ 0 ];
-        byte[] outbuf = new byte[2] { 16, 0 };
+        byte[] outbuf = new byte[2] { (byte)USBCMD.SC_COMM_GETTIME, 0 };
         byte[] buffer = new byte[64];
         byte[] val = { 0, 0, 0, 0 };
         try
@@ -620,9 +616,9 @@ namespace USBSelectTester
       if ( version == 2 )
       {
         USBInterface iface = usb_controller.Interfaces[ 0 ];
-        outbuf[ 0 ] = 15;
-        // The first 6 bytes of buf follow code 15. On serial no command is sent, the buffer stays
-        // zero and the result is false.
+        outbuf[ 0 ] = (byte)USBCMD.SC_COMM_SETTIME;
+        // The first 6 bytes of buf follow SC_COMM_SETTIME. On serial no command is sent, the buffer
+        // stays zero and the result is false.
         Buffer.BlockCopy( buf, 0, outbuf, 1, 6 );
         try
         {
@@ -636,7 +632,7 @@ namespace USBSelectTester
         catch ( AggregateException ) { throw ( new SystemException( "An unknown error occurred updating time" ) ); }
         catch ( USBException ) { throw ( new IOException( "Analogue controller unable to update time" ) ); }
       }
-      if ( buffer[ 0 ] != 13 ) result = false;
+      if ( buffer[ 0 ] != (byte)USBCMD.SC_COMM_CFGOK ) result = false;
       return result;
     }
 
@@ -648,7 +644,7 @@ namespace USBSelectTester
         USBInterface iface = usb_controller.Interfaces[ 0 ];
         byte[] buffer = new byte[64];
         byte[] outbuf = new byte[64];
-        outbuf[ 0 ] = 21;
+        outbuf[ 0 ] = (byte)USBCMD.SC_COMM_RATEGET;
         int z = 1;
         // Rows are packed last row first, each using row 0's length. For example, 3 rows of 4 put
         // row 2 at bytes 1-4, row 1 at 5-8 and row 0 at 9-12. The total must fit in 63 bytes.
@@ -666,7 +662,7 @@ namespace USBSelectTester
         }
         catch ( AggregateException ) { throw ( new SystemException( "An unknown error occurred sending rate table" ) ); }
         catch ( USBException ) { throw ( new IOException( "Unable to read from Analogue controller " ) ); }
-        if ( buffer[ 0 ] == 13 ) result = true;
+        if ( buffer[ 0 ] == (byte)USBCMD.SC_COMM_CFGOK ) result = true;
       }
       return result;
     }
@@ -679,7 +675,7 @@ namespace USBSelectTester
       if ( version == 2 )
       {
         USBInterface iface = usb_controller.Interfaces[ 0 ];
-        outbuf[ 0 ] = 20;
+        outbuf[ 0 ] = (byte)USBCMD.SC_COMM_RATECHECK;
         outbuf[ 1 ] = 0;
         try
         {
@@ -718,7 +714,7 @@ namespace USBSelectTester
         cd.fast_ratecheck[ index ][ 1 ] = buffer[ z + 1 ];
         index++;
       }
-      if ( buffer[ 0 ] != 13 ) result = false;
+      if ( buffer[ 0 ] != (byte)USBCMD.SC_COMM_CFGOK ) result = false;
       return result;
     }
 
@@ -731,7 +727,7 @@ namespace USBSelectTester
         byte[] buffer = new byte[64];
         byte[] outbuf = new byte[64];
         byte[] master_buffer = new byte[256];
-        outbuf[ 0 ] = 19;
+        outbuf[ 0 ] = (byte)USBCMD.SC_COMM_GET10MIN;
         try
         {
           // Pages are requested with sub-index 4, 3, 2 and 1, and stored at offsets 0, 64, 128 and
@@ -784,7 +780,7 @@ namespace USBSelectTester
       {
         USBInterface iface = usb_controller.Interfaces[ 0 ];
         byte[] outbuf = new byte[64];
-        outbuf[ 0 ] = 24;
+        outbuf[ 0 ] = (byte)USBCMD.SC_COMM_FW_VERSION;
         outbuf[ 1 ] = 0;
         byte[] buffer = new byte[64];
         try
@@ -798,8 +794,8 @@ namespace USBSelectTester
         }
         catch ( AggregateException ) { throw ( new SystemException( "An unknown error occurred reading fw version" ) ); }
         catch ( USBException ) { throw ( new IOException( "Unable to read from Analogue controller " ) ); }
-        // The controller echoes code 24, followed by 7 ASCII version characters.
-        if ( buffer[ 0 ] != 24 ) result = false;
+        // The controller echoes SC_COMM_FW_VERSION, followed by 7 ASCII version characters.
+        if ( buffer[ 0 ] != (byte)USBCMD.SC_COMM_FW_VERSION ) result = false;
         else cd.fw_ver = Encoding.ASCII.GetString( buffer, 1, 7 );
       }
       return result;
@@ -814,7 +810,7 @@ namespace USBSelectTester
         byte[] buffer = new byte[64];
         byte[] outbuf = new byte[64];
         byte[] master_buffer = new byte[1600];
-        outbuf[ 0 ] = 22;
+        outbuf[ 0 ] = (byte)USBCMD.SC_COMM_NTCCURVE;
         try
         {
           if ( !Task.Run( delegate
@@ -857,7 +853,7 @@ namespace USBSelectTester
         byte[] buffer = new byte[64];
         byte[] outbuf = new byte[64];
         byte[] master_buffer = new byte[1600];
-        outbuf[ 0 ] = 22;
+        outbuf[ 0 ] = (byte)USBCMD.SC_COMM_NTCCURVE;
         try
         {
           if ( !Task.Run( delegate
@@ -888,7 +884,7 @@ namespace USBSelectTester
       {
         USBInterface iface = usb_controller.Interfaces[ 0 ];
         // The command byte is followed by len bytes from cfgBuffer. len must be at most 63 and no
-        // more than cfgBuffer's length. Success needs reply 13.
+        // more than cfgBuffer's length. Success needs SC_COMM_CFGOK.
         outbuf[ 0 ] = (byte)cmd;
         Buffer.BlockCopy( cfgBuffer, 0, outbuf, 1, len );
         try
@@ -903,7 +899,7 @@ namespace USBSelectTester
         catch ( AggregateException ) { throw ( new SystemException( "An unknown error occurred sending a command" ) ); }
         catch ( USBException ) { throw ( new IOException( "Analogue controller unable to accept command" ) ); }
       }
-      if ( buffer[ 0 ] != 13 ) result = false;
+      if ( buffer[ 0 ] != (byte)USBCMD.SC_COMM_CFGOK ) result = false;
       return result;
     }
     #region legacysettings update
@@ -916,7 +912,7 @@ namespace USBSelectTester
       {
         USBInterface iface = usb_controller.Interfaces[ 0 ];
         byte[] outbuf = new byte[64];
-        outbuf[ 0 ] = 2;
+        outbuf[ 0 ] = (byte)USBCMD.SC_COMM_SETUP;
         outbuf[ 1 ] = 0;
         byte[] buffer = new byte[64];
         try
@@ -927,11 +923,12 @@ namespace USBSelectTester
             iface.InPipe.Read( buffer );
           } ).Wait( 1000 ) )
             throw new TimeoutException( "Timeout updating settings from Analogue Controller" );
-          // Two-step exchange: code 2 must be answered with 10 before the settings packet (code 9)
-          // is sent. The settings packet must be answered with 14.
-          if ( buffer[ 0 ] == (byte) 10 )
+          // Two-step exchange: SC_COMM_SETUP must be answered with SC_COMM_READY before the
+          // settings packet (SC_COMM_SDATA) is sent. The settings packet must be answered with
+          // SC_SETUP_OK.
+          if ( buffer[ 0 ] == (byte)USBCMD.SC_COMM_READY )
           {
-            outbuf[ 0 ] = 9;
+            outbuf[ 0 ] = (byte)USBCMD.SC_COMM_SDATA;
             outbuf[ 1 ] = 0;
             // Flag bits in byte 1: VDS 0x01, ALATCH 0x04, PENABLE 0x08, HAZARDOUS 0x20, MAX_AMB
             // 0x40, RATE_CHECK 0x80. Any missing key throws KeyNotFoundException.
@@ -964,7 +961,7 @@ namespace USBSelectTester
               iface.InPipe.Read( buffer );
             } ).Wait( 1000 ) )
               throw new TimeoutException( "Timeout updating settings from EN Analogue Controller" );
-            if ( buffer[ 0 ] != (byte) 14 )
+            if ( buffer[ 0 ] != (byte)USBCMD.SC_SETUP_OK )
             {
               result = false;
               throw new IOException("Failed to transmit all settings");

@@ -51,5 +51,7 @@ sealed class SerialController : IDisposable
     HungUp.Set();
   }
 
-  public void Dispose() { master.Dispose(); }
+  // The reader stops when the port hangs up; closing the master before that would let it read
+  // the next test's pseudo-terminal, which reuses the file descriptor.
+  public void Dispose() { HungUp.Wait( 2000 ); master.Dispose(); }
 }

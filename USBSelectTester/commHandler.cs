@@ -290,7 +290,6 @@ namespace USBSelectTester
     
     public void getV2Diags()
     {
-      byte[] val = { 0, 0 };
       if ( cd.GetType() == null ) { throw ( new SystemException( "No controller defined" ) ); }
       USBInterface iface = usb_controller.Interfaces[ 0 ];
       byte[] outbuf = new byte[2] { (byte)USBCMD.SC_COMM_DIAG, 0 };
@@ -311,13 +310,8 @@ namespace USBSelectTester
         cd.ntc_resistance = BitConverter.ToUInt32( buffer, 0 );
         cd.ptc_temperature = BitConverter.ToInt16( buffer, 4 );
         cd.display_ambient = BitConverter.ToInt16( buffer, 25 );
-        // Single-byte fields are widened through a 2-byte buffer whose high byte stays zero. The
-        // gain read below reuses it.
-        val[ 0 ] = buffer[ 15 ];
-        val[ 1 ] = 0;
-        cd.rsval = BitConverter.ToUInt16( val, 0 );
-        val[ 0 ] = buffer[ 16 ];
-        cd.gain = BitConverter.ToUInt16( val, 0 );
+        cd.rsval = buffer[ 15 ];
+        cd.gain = buffer[ 16 ];
         cd.alarm_threshold = BitConverter.ToUInt32( buffer, 17 );
         cd.pre_threshold = BitConverter.ToUInt32( buffer, 21 );
         cd.ntc_advalue = BitConverter.ToUInt16( buffer, 11 );
@@ -588,7 +582,7 @@ namespace USBSelectTester
           // Layout of each 15-byte record: seconds, minutes, hours, day, month, year after 2000,
           // 3-byte threshold, 3-byte lowest value, 2-byte PTC temperature, and a rate-alarm byte.
           // Hour, minute or second values out of range make DateTime throw.
-          cd.Al[ index ].timestamp = new DateTime( buffer[ i + 5 ] + 2000, (int) buffer[ i + 4 ], (int) buffer[ i + 3 ], (int) buffer[ i + 2 ], (int) buffer[ i + 1 ], (int) buffer[ i ] );
+          cd.Al[ index ].timestamp = new DateTime( buffer[ i + 5 ] + 2000, buffer[ i + 4 ], buffer[ i + 3 ], buffer[ i + 2 ], buffer[ i + 1 ], buffer[ i ] );
           Buffer.BlockCopy( buffer, ( i + 6 ), val, 0, 3 );
           val[ 3 ] = 0;
           cd.Al[ index ].alarm_threshold = (double)BitConverter.ToUInt32( val, 0 ) / 10;
@@ -764,9 +758,7 @@ namespace USBSelectTester
           // 10000. cd.ntc10minvals must hold at least 67 entries.
           for ( int i = 0; i < 201; i += 3 )
           {
-            uint uval = 0;
-            uval = (uint)master_buffer[ i ] + ((uint)master_buffer[ i + 1 ] * 256) + ((uint)master_buffer[ i + 2 ] * 65536);
-            cd.ntc10minvals[ z++ ] = uval;
+            cd.ntc10minvals[ z++ ] = (uint)( master_buffer[ i ] + master_buffer[ i + 1 ] * 256 + master_buffer[ i + 2 ] * 65536 );
           }
         }
       }
@@ -835,9 +827,7 @@ namespace USBSelectTester
           int z = 0;
           for ( int i = 0; i < 1600; i += 2 )
           {
-            uint uval = 0;
-            uval = (uint)master_buffer[ i ] + ( (uint)master_buffer[ i + 1 ] * 256 );
-            cd.ntccurve[ z++ ] = (ushort)( uval );
+            cd.ntccurve[ z++ ] = (ushort)( master_buffer[ i ] + master_buffer[ i + 1 ] * 256 );
           }
         }
       }

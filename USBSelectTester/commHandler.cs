@@ -102,7 +102,7 @@ namespace USBSelectTester
       version = -1;
       USBIndex = -1;
     }
-    public commHandler(string c) : this() { comPort = c; }
+    public commHandler(string portName) : this() { comPort = portName; }
     #endregion constructors
     #region public methods
     public bool FindUSBControllerDevice()
@@ -423,14 +423,14 @@ namespace USBSelectTester
       return result;
     }
 
-    public void sendLow(byte[] a)
+    public void sendLow(byte[] data)
     {
-      byte[] b = new byte[64];
-      // Frame is the 14-byte command text followed by the first 5 bytes of a, 19 bytes in total. a
-      // must hold at least 5 bytes.
-      Buffer.BlockCopy(Encoding.ASCII.GetBytes("SC_COMM_JOHNDO"), 0, b, 0, 14);
-      Buffer.BlockCopy(a, 0, b, 14, 5);
-      try { port.Write(b, 0, 19); }
+      byte[] frame = new byte[64];
+      // Frame is the 14-byte command text followed by the first 5 bytes of data, 19 bytes in total.
+      // data must hold at least 5 bytes.
+      Buffer.BlockCopy(Encoding.ASCII.GetBytes("SC_COMM_JOHNDO"), 0, frame, 0, 14);
+      Buffer.BlockCopy(data, 0, frame, 14, 5);
+      try { port.Write(frame, 0, 19); }
       catch (TimeoutException ex) { responseString = ex.Message; }
       catch (IOException ex) { responseString = ex.Message; }
     }
@@ -642,9 +642,9 @@ namespace USBSelectTester
         int z = 1;
         // Rows are packed last row first, each using row 0's length. For example, 3 rows of 4 put
         // row 2 at bytes 1-4, row 1 at 5-8 and row 0 at 9-12. The total must fit in 63 bytes.
-        for ( int cfg = rateTable.Length - 1; cfg >= 0; cfg-- )
+        for ( int row = rateTable.Length - 1; row >= 0; row-- )
           for ( int i = 0; i < rateTable[ 0 ].Length; i++ )
-            outbuf[ z++ ] = rateTable[ cfg ][ i ];
+            outbuf[ z++ ] = rateTable[ row ][ i ];
         try
         {
           if ( !Task.Run( delegate
